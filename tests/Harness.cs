@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The CDN stand-in (stubs/cdn.sh) serving a folder on a free port of 127.0.0.1.
+public class Cdn : IDisposable
+{
+    public readonly string Folder;
+    public readonly string Url;
+    readonly int m_port;
+
+    public Cdn(string folder)
+    {
+        Folder = folder;
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        m_port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Url = "http://127.0.0.1:" + m_port;
+        Script("start");
+    }
+
+    void Script(string action)
+    {
+        Process p = Process.Start(new ProcessStartInfo("bash", Harness.Repo + "/stubs/cdn.sh " + action + " " + Folder + " " + m_port) { UseShellExecute = false });
+        p.WaitForExit();
+    }
+
+    public void Dispose() { Script("stop"); }
+}
+
+// Starts the loader scene on the engine stand-in, as the example does, and runs its frames.
+public static class Harness
+{
+    public static readonly string Repo = FindRepo();
+
+    static string FindRepo()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Loader.slnx")))
+        {
+            dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        }
+        return dir;
+    }
+
+    public static string NewDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "loader-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // A copy of a folder of the sample, for a test that changes it.
+    public static string CopyOf(string sample)
+    {
+        string to = NewDir();
+        string from = Path.Combine(Repo, "example/sample", sample);
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = to + file.Substring(from.Length);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        return to;
+    }
+
+    public static LoaderScene Start(string cdn, string data, Action<LoaderScene> configure = null, RuntimePlatform platform = RuntimePlatform.Android, bool online = true, string streaming = null)
+    {
+        Application.persistentDataPath = data;
+        Application.streamingAssetsPath = streaming ?? Path.Combine(Repo, "example/sample/StreamingAssets");
+        Application.platform = platform;
+        Application.internetReachability = online ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
+        Resources.Folder = Path.Combine(Repo, "src/Resources");
+        return LoaderScene.Build(cdn, scene =>
+        {
+            scene.Splash.logoTime1 = 0;
+            scene.Splash.logoTime2 = 0;
+            if (configure != null)
+            {
+                configure(scene);
+            }
+        });
+    }
+
+    // Runs frames until the condition holds, and gives each screen that was shown on the way.
+    public static List<string> Screens(LoaderScene scene, Func<bool> until, double seconds = 20)
+    {
+        List<string> shown = new List<string>();
+        Assert.True(scene.RunUntil(() =>
+        {
+            string now = scene.Show();
+            if (shown.Count == 0 || shown[shown.Count - 1] != now)
+            {
+                shown.Add(now);
+            }
+            return until();
+        }, seconds), "timed out; screens: " + string.Join("\n", shown));
+        return shown;
+    }
+
+    // Runs the scene until the game has started, and gives what the game printed.
+    public static string UntilGameStarts(LoaderScene scene, List<string> screens = null)
+    {
+        StringWriter output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            List<string> shown = Screens(scene, () => scene.GameStarted);
+            if (screens != null)
+            {
+                screens.AddRange(shown);
+            }
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+}
