@@ -254,6 +254,8 @@ public class HttpDownloadForUnityEx : IDisposable
 
             //确认文件大小
             m_request.AddRange((int)m_writeStream.Length);
+            // The bytes after the range start go after those already on disk.
+            m_writeStream.Seek(0, SeekOrigin.End);
             // Progress starts at the bytes already on disk; m_oldSize keeps that base for
             // TotalSize.
             m_doneSize = m_writeStream.Length;
@@ -500,6 +502,7 @@ public class HttpDownloadForUnityEx : IDisposable
 
             //确认文件大小
             m_httpState.Request.AddRange((int)m_writeStream.Length);
+            m_writeStream.Seek(0, SeekOrigin.End);
             // Progress restarts at the local length. WriteSize counts only this request's bytes,
             // for the final check.
             m_doneSize = m_writeStream.Length;

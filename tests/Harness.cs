@@ -127,3 +127,33 @@ public static class Harness
         return output.ToString();
     }
 }
+
+// A CDN folder made by a test: version.ini with a header and one line a pack, and the packs under
+// Assets/0/.
+public class CdnData
+{
+    public readonly string Folder = Harness.NewDir();
+    public string Header = "<Version>1.0.1</Version><GameVersion>1.0.0</GameVersion><OldVersion>1.0.0</OldVersion><HighVersion>1.0.0</HighVersion><AssetVersion>1.0.1</AssetVersion>";
+    readonly List<string> m_lines = new List<string>();
+
+    public CdnData()
+    {
+        Directory.CreateDirectory(Folder + "/Assets/0");
+        Directory.CreateDirectory(Folder + "/Apk");
+        Save();
+    }
+
+    public Pack Add(string name, string version, params KeyValuePair<string, string>[] entries)
+    {
+        Pack pack = new Pack(entries);
+        File.WriteAllBytes(Folder + "/Assets/0/" + name + ".pack", pack.Bytes);
+        m_lines.Add(pack.Line(name, version));
+        Save();
+        return pack;
+    }
+
+    public void Save()
+    {
+        File.WriteAllText(Folder + "/version.ini", Header + "\n" + string.Join("\n", m_lines.ToArray()) + "\n");
+    }
+}
