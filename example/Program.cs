@@ -5,8 +5,9 @@ using System.Threading;
 using UnityEngine;
 
 // Starts the loader as Unity would: sets up the engine stand-in from the command line, builds the
-// loader scene, runs frames and prints what the screen shows as it changes. While a message box
-// is open it reads "ok" or "cancel" from standard input and clicks that button.
+// loader scene, runs frames and prints what the screen shows as it changes, until the game has
+// started, the player quits or an install pack was handed to the device. While a message box is
+// open it reads "ok" or "cancel" from standard input and clicks that button.
 public static class Program
 {
     const string Usage = "usage: Example.exe --data DIR --cdn URL [--streaming DIR] [--resources DIR] [--platform Android|WindowsEditor|IPhonePlayer|OSXEditor] [--offline] [--screen WxH]";
@@ -64,13 +65,10 @@ public static class Program
                 shown = now;
                 Console.WriteLine("screen: " + (now.Length == 0 ? "(blank)" : now));
             }
-            for (; opened < Application.Opened.Count; opened++)
-            {
-                Console.WriteLine("install: " + Application.Opened[opened]);
-            }
+            opened = Application.Opened.Count;
             if (scene.BoxOpen)
             {
-                Console.Write("> ok or cancel? ");
+                Console.WriteLine("> ok or cancel?");
                 string answer = Console.ReadLine();
                 if (answer == null)
                 {

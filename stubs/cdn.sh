@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the game's CDN, a server that is not rebuilt: Debian's nginx serving one folder on
-# 127.0.0.1 (GET, HEAD and byte ranges), with its config, pid and logs in /tmp/cdn-PORT.
+# 127.0.0.1 (GET, HEAD and byte ranges), with its config, pid and logs in /tmp/cdn-PORT. RATE, if
+# set, limits each reply's speed (nginx's limit_rate, such as 1m), as a slow network would.
 # usage: stubs/cdn.sh start|stop FOLDER PORT
 set -euo pipefail
 action=$1 folder=$(realpath "$2") port=$3
@@ -13,6 +14,7 @@ error_log $prefix/error.log;
 events {}
 http {
     access_log off;
+    limit_rate ${RATE:-0};
     client_body_temp_path $prefix;
     proxy_temp_path $prefix;
     fastcgi_temp_path $prefix;

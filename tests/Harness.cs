@@ -16,8 +16,11 @@ public class Cdn : IDisposable
     public readonly string Url;
     readonly int m_port;
 
-    public Cdn(string folder)
+    readonly string m_rate;
+
+    public Cdn(string folder, string rate = "0")
     {
+        m_rate = rate;
         Folder = folder;
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -29,7 +32,9 @@ public class Cdn : IDisposable
 
     void Script(string action)
     {
-        Process p = Process.Start(new ProcessStartInfo("bash", Harness.Repo + "/stubs/cdn.sh " + action + " " + Folder + " " + m_port) { UseShellExecute = false });
+        ProcessStartInfo start = new ProcessStartInfo("bash", Harness.Repo + "/stubs/cdn.sh " + action + " " + Folder + " " + m_port) { UseShellExecute = false };
+        start.EnvironmentVariables["RATE"] = m_rate;
+        Process p = Process.Start(start);
         p.WaitForExit();
     }
 
