@@ -141,16 +141,15 @@ public class AssetPackDownloadTaskEx : IDisposable
 
     /// <summary>
     /// Polled for progress: while downloading, takes the size written so far from the pack's open
-    /// stream.
+    /// stream, less the in-flight bytes that DownloadSize adds to it.
     /// </summary>
     public void Fresh()
     {
         try
         {
-            m_tempDownloadedSize = 0;
             if (!m_isDownCompleted && m_packInfo != null && m_packInfo.HasStream())
             {
-                m_downloadedSize = m_packInfo.WriteSize();
+                m_downloadedSize = m_packInfo.WriteSize() - m_tempDownloadedSize;
             }
         }
         catch (Exception ex)

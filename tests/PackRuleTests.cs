@@ -11,7 +11,7 @@ public class PackRuleTests
     const string LocalHeader = "<Version>1.0.0</Version><GameVersion>1.0.0</GameVersion><CopyDone>2</CopyDone>\n";
 
     // The version files as LoadVersion leaves them: the local one, and the CDN's in version.tmp.ini.
-    public static AssetPackManagerEx Manager(CdnData cdn, Cdn server, string data, string local)
+    internal static AssetPackManagerEx Manager(CdnData cdn, Cdn server, string data, string local)
     {
         Application.persistentDataPath = data;
         Application.platform = RuntimePlatform.Android;
@@ -23,16 +23,22 @@ public class PackRuleTests
         return manager;
     }
 
-    // Runs the worker, once one that called back before has ended, and gives what it called back.
-    public static bool Load(AssetPackManagerEx manager)
+    // Starts the worker, once one that called back before has ended.
+    internal static void Begin(AssetPackManagerEx manager, UpdateAssetsCallback callback)
     {
-        ManualResetEvent done = new ManualResetEvent(false);
-        object result = null;
-        for (int i = 0; !manager.LoadAssets(r => { result = r; done.Set(); }); i++)
+        for (int i = 0; !manager.LoadAssets(callback); i++)
         {
             Assert.True(i < 100);
             Thread.Sleep(20);
         }
+    }
+
+    // Runs the worker and gives what it called back.
+    internal static bool Load(AssetPackManagerEx manager)
+    {
+        ManualResetEvent done = new ManualResetEvent(false);
+        object result = null;
+        Begin(manager, r => { result = r; done.Set(); });
         Assert.True(done.WaitOne(TimeSpan.FromSeconds(20)));
         return (bool)result;
     }
