@@ -45,7 +45,6 @@ public class MyLog : MonoBehaviour
             if (log.Cabblack != null)
             {
                 log.Cabblack(log.logString, log.stackTrace, log.type);
-                log.Cabblack = null;
             }
 
             //更新历史消息

@@ -82,6 +82,12 @@ public class MylogRendFile
     {
         oneLog = new LogStruct();
 
+        // The blank lines between entries start no entry of their own.
+        while (m_Stream.Peek() == '\r' || m_Stream.Peek() == '\n')
+        {
+            m_Stream.ReadLine();
+        }
+
         if (m_Stream.EndOfStream)
         {
             return false;
