@@ -92,7 +92,7 @@ public class LogTests
         Frames(3);
         thrower.GetComponent<Thrower>().message = "bang";
         Frames(3);
-        UnityEngine.Object.Destroy(thrower);
+        UnityEngine.Object.Destroy(thrower.GetComponent<Thrower>());
 
         string file = data + "/debug/LogException_" + DateTime.Now.Month + "_" + DateTime.Now.Day + ".txt";
         string text = File.ReadAllText(file);
