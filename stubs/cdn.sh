@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the game's CDN, a server that is not rebuilt: Debian's nginx serving one folder on
-# 127.0.0.1 (GET, HEAD and byte ranges), with its config, pid and logs in /tmp/cdn-PORT. RATE, if
+# 127.0.0.1 (GET, HEAD and byte ranges), with its config, pid and logs in /tmp/cdn-PORT. Its workers
+# run as the user who starts it (as root too), so it serves any folder that user can read. RATE, if
 # set, limits each reply's speed (nginx's limit_rate, such as 1m), as a slow network would.
 # usage: stubs/cdn.sh start|stop FOLDER PORT
 set -euo pipefail
@@ -9,6 +10,7 @@ prefix=/tmp/cdn-$port
 mkdir -p "$prefix"
 cat > "$prefix/nginx.conf" <<CONF
 daemon on;
+user $(id -un) $(id -gn);
 pid $prefix/nginx.pid;
 error_log $prefix/error.log;
 events {}

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using Xunit;
 
@@ -56,12 +57,18 @@ public static class Harness
         return dir;
     }
 
+    // A new folder that only its owner can read, as mktemp -d makes it: the CDN stand-in serves
+    // such folders too.
     public static string NewDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "loader-" + Path.GetRandomFileName());
         Directory.CreateDirectory(dir);
+        chmod(dir, Convert.ToInt32("700", 8));
         return dir;
     }
+
+    [DllImport("libc")]
+    static extern int chmod(string path, int mode);
 
     // A copy of a folder of the sample, for a test that changes it.
     public static string CopyOf(string sample)
