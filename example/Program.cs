@@ -6,8 +6,9 @@ using UnityEngine;
 
 // Starts the loader as Unity would: sets up the engine stand-in from the command line, builds the
 // loader scene, runs frames and prints what the screen shows as it changes, until the game has
-// started, the player quits or an install pack was handed to the device. While a message box is
-// open it reads "ok" or "cancel" from standard input and clicks that button.
+// started, the player quits or an install pack was handed to the device. Standard input is read on
+// a thread of its own, so frames go on while a message box is open, as in Unity; while one is open,
+// a typed "ok" or "cancel" clicks that button, and the end of input quits.
 public static class Program
 {
     const string Usage = "usage: Example.exe --data DIR --cdn URL [--streaming DIR] [--resources DIR] [--platform Android|WindowsEditor|IPhonePlayer|OSXEditor] [--offline] [--screen WxH]";
@@ -53,6 +54,23 @@ public static class Program
         Screen.height = int.Parse(size[1]);
         Directory.CreateDirectory(Application.persistentDataPath);
 
+        // Typed lines, then null at the end of input.
+        Queue<string> typed = new Queue<string>();
+        Thread reader = new Thread(() =>
+        {
+            string line;
+            do
+            {
+                line = Console.ReadLine();
+                lock (typed)
+                {
+                    typed.Enqueue(line);
+                }
+            } while (line != null);
+        });
+        reader.IsBackground = true;
+        reader.Start();
+
         LoaderScene scene = LoaderScene.Build(options["--cdn"].TrimEnd('/'));
         string shown = null;
         int opened = 0;
@@ -64,20 +82,26 @@ public static class Program
             {
                 shown = now;
                 Console.WriteLine("screen: " + (now.Length == 0 ? "(blank)" : now));
+                if (scene.BoxOpen)
+                {
+                    Console.WriteLine("> ok or cancel?");
+                }
             }
             opened = Application.Opened.Count;
-            if (scene.BoxOpen)
+            lock (typed)
             {
-                Console.WriteLine("> ok or cancel?");
-                string answer = Console.ReadLine();
-                if (answer == null)
+                if (scene.BoxOpen && typed.Count > 0)
                 {
-                    Console.WriteLine();
-                    Application.Quit();
-                }
-                else if (answer.Trim() == "ok" || answer.Trim() == "cancel")
-                {
-                    scene.Click(answer.Trim() == "ok");
+                    string answer = typed.Dequeue();
+                    if (answer == null)
+                    {
+                        Console.WriteLine();
+                        Application.Quit();
+                    }
+                    else if (answer.Trim() == "ok" || answer.Trim() == "cancel")
+                    {
+                        scene.Click(answer.Trim() == "ok");
+                    }
                 }
             }
             Thread.Sleep(15);

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -122,5 +124,42 @@ public class StartTests
         LoaderScene scene = Harness.Start("http://127.0.0.1:9", data, s => s.Loader.UseUpdateAsset = false);
         Assert.Contains("game: InitStartInfo 0$False$False$False$False$1.0.0$False", Harness.UntilGameStarts(scene));
         Assert.False(File.Exists(data + "/version.ini"));
+    }
+
+    // Standard input left open with nothing typed: a line comes only when the time is up, and then
+    // it is the end of input.
+    class NothingTyped : TextReader
+    {
+        public override string ReadLine()
+        {
+            Thread.Sleep(40000);
+            return null;
+        }
+    }
+
+    [Fact]
+    public void TheStartRunsFramesWhileABoxWaitsForTypedInput()
+    {
+        CdnData cdn = new CdnData();
+        using (Cdn server = new Cdn(cdn.Folder, "30"))
+        {
+            StringWriter output = new StringWriter();
+            TextReader stdin = Console.In;
+            TextWriter stdout = Console.Out;
+            Console.SetIn(new NothingTyped());
+            Console.SetOut(output);
+            try
+            {
+                Program.Main(new[] { "--data", Harness.NewDir(), "--cdn", server.Url, "--streaming", Path.Combine(Harness.Repo, "example/sample/StreamingAssets"), "--resources", Path.Combine(Harness.Repo, "src/Resources") });
+            }
+            finally
+            {
+                Console.SetIn(stdin);
+                Console.SetOut(stdout);
+            }
+            string printed = output.ToString();
+            Assert.Contains("box: The network is unavailable or slow. Please check your connection. [ok: OK]", printed);
+            Assert.EndsWith("game started\n", printed);
+        }
     }
 }
