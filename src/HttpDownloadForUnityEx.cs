@@ -241,6 +241,12 @@ public class HttpDownloadForUnityEx : IDisposable
             m_request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.CacheIfAvailable);
             m_request.Timeout = m_timeout;
 
+            string dir = Path.GetDirectoryName(m_savePath);
+            if (!Directory.Exists(dir))
+            {
+                Directory.CreateDirectory(dir);
+            }
+
             // With needOld the existing file is kept and its length becomes the range start.
             // Otherwise it is truncated to zero and the whole file is requested.
             if (m_needOld)
@@ -272,12 +278,6 @@ public class HttpDownloadForUnityEx : IDisposable
                 {
                     using (Stream receiveStream = response.GetResponseStream())
                     {
-                        string dir = Path.GetDirectoryName(m_savePath);
-                        if (!Directory.Exists(dir))
-                        {
-                            Directory.CreateDirectory(dir);
-                        }
-
                         int count = 0;
                         int writeCount = 0;
                         byte[] buffer = new byte[BuffSize];
@@ -302,8 +302,9 @@ public class HttpDownloadForUnityEx : IDisposable
                         m_writeStream = null;
 
                         // This compares the bytes written in this call, not the file length, with
-                        // the count the server said it would send.
-                        m_result = (m_responseSize == writeCount);
+                        // the count the server said it would send. With no count (-1) the reply
+                        // ends with its connection, so reading to the end without a stop is success.
+                        m_result = (m_responseSize == writeCount) || (m_responseSize < 0 && m_flagState.State);
 
                         if (!m_result)
                         {
@@ -320,6 +321,10 @@ public class HttpDownloadForUnityEx : IDisposable
         catch (WebException e)
         {
             HttpWebResponse response = e.Response as HttpWebResponse;
+            // A file already whole on disk asks for a range past its end; the server refuses it
+            // with 416 and names the full length, which then equals the length on disk.
+            m_result = m_needOld && response != null && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable
+                && response.Headers["Content-Range"] == "bytes */" + m_oldSize;
             if (response != null)
             {
                 DebugLogWebException(e);
@@ -327,7 +332,6 @@ public class HttpDownloadForUnityEx : IDisposable
             }
 
             GC.Collect();
-            m_result = false;
             
         }
         catch (Exception e)
@@ -374,6 +378,11 @@ public class HttpDownloadForUnityEx : IDisposable
                 }
                 else
                 {
+                    string dir = Path.GetDirectoryName(m_savePath);
+                    if (!Directory.Exists(dir))
+                    {
+                        Directory.CreateDirectory(dir);
+                    }
                     m_writeStream = new FileStream(m_savePath, FileMode.Create, FileAccess.ReadWrite);
                 }
             }
@@ -492,6 +501,11 @@ public class HttpDownloadForUnityEx : IDisposable
             //确认写入了文件已经有的大小
             if (m_writeStream == null)
             {
+                string dir = Path.GetDirectoryName(m_savePath);
+                if (!Directory.Exists(dir))
+                {
+                    Directory.CreateDirectory(dir);
+                }
                 if (m_needOld){
                     m_writeStream = new FileStream(m_savePath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
                 }
@@ -554,9 +568,9 @@ public class HttpDownloadForUnityEx : IDisposable
             m_responseSize = m_httpState.Response.ContentLength;
             m_beginLoad = true;
 
-            // ContentLength is -1 when the server sends no length. Both 0 and -1 end here as
-            // success without reading.
-            if (m_responseSize > 0)
+            // ContentLength is -1 when the server sends no length; that reply is read to its end.
+            // A zero-length reply ends here as success without reading.
+            if (m_responseSize != 0)
             {
                 m_httpState.Buffer = new byte[BuffSize];
                 m_httpState.ReceiveStream = m_httpState.Response.GetResponseStream();
@@ -567,8 +581,8 @@ public class HttpDownloadForUnityEx : IDisposable
             {
                 m_httpState.Release();
                 m_httpState = null;
-                m_end = true;
                 m_result = true;
+                m_end = true;
                 return;
             }
         }
@@ -663,8 +677,8 @@ public class HttpDownloadForUnityEx : IDisposable
                 m_writeStream = null;
 
                 // Success means this request delivered exactly the advertised count, e.g. 700 of
-                // 700 remaining bytes.
-                m_result = (m_responseSize == m_httpState.WriteSize);
+                // 700 remaining bytes, or read to the end a reply that gave no count.
+                m_result = (m_responseSize == m_httpState.WriteSize) || m_responseSize < 0;
 
                 m_end = true;
             }

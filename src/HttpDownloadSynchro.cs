@@ -117,6 +117,8 @@ public class HttpDownloadSynchro : IDisposable
                     // loop; Dispose also aborts m_httpRequest.
                     while (length > 0 && !m_disposed)
                     {
+                        // Pause holds each chunk here until Continue.
+                        m_waitOne.WaitOne();
                         long writeOver = fileInfo.AddDate(buffer, 0, length);
                         // A short write from AddDate stops the download, and CheckCompleted then
                         // decides the result.
@@ -210,6 +212,7 @@ public class HttpDownloadSynchro : IDisposable
 
                     while (length > 0 && !m_disposed)
                     {
+                        m_waitOne.WaitOne();
                         for (int i = 0; i < length; i++)
                         {
                             bufferList.Add(buffer[i]);
@@ -281,6 +284,8 @@ public class HttpDownloadSynchro : IDisposable
 
             if (m_waitOne != null)
             {
+                // A paused download is let go before the event closes.
+                m_waitOne.Set();
                 m_waitOne.Close();
                 m_waitOne = null;
             }
