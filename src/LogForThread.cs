@@ -32,14 +32,18 @@ class LogForThread : MonoBehaviour
             return;
         }
 
-        if (m_logQueue.Count > 0)
+        // Worker threads enqueue while this dequeues, so both take the queue's lock.
+        lock (m_logQueue)
         {
-            LogStruct log = m_logQueue.Dequeue();
-
-            if (log.Cabblack != null)
+            if (m_logQueue.Count > 0)
             {
-                log.Cabblack(log.logString, log.stackTrace, log.type);
-                log.Cabblack = null;
+                LogStruct log = m_logQueue.Dequeue();
+
+                if (log.Cabblack != null)
+                {
+                    log.Cabblack(log.logString, log.stackTrace, log.type);
+                    log.Cabblack = null;
+                }
             }
         }
     }
@@ -94,16 +98,19 @@ class LogForThread : MonoBehaviour
 
         try
         {
-            if (m_logQueue.Count < m_maxCount)
+            lock (m_logQueue)
             {
-                LogStruct logStruct = new LogStruct(ToConsole, l, s, t);
-
-                if (m_logQueue.Contains(logStruct))
+                if (m_logQueue.Count < m_maxCount)
                 {
-                    return;
-                }                
+                    LogStruct logStruct = new LogStruct(ToConsole, l, s, t);
 
-                m_logQueue.Enqueue(logStruct);
+                    if (m_logQueue.Contains(logStruct))
+                    {
+                        return;
+                    }                
+
+                    m_logQueue.Enqueue(logStruct);
+                }
             }
         }
         catch (Exception)
