@@ -279,7 +279,8 @@ public class IntVersionEx
     }
 
     /// <summary>
-    /// index 1 compares First only, 2 compares First and Second, any other value all three parts.
+    /// index 1 or lower compares First only, 2 compares First and Second, 3 or higher all three
+    /// parts.
     /// </summary>
     public int Campare(IntVersionEx v, int index)
     {
@@ -440,7 +441,7 @@ public class DecodeTextConfigEx : DecodeEx
         try
         {
             string dirPath = Path.GetDirectoryName(path);
-            if (!Directory.Exists(dirPath))
+            if (dirPath != string.Empty && !Directory.Exists(dirPath))
             {
                 Directory.CreateDirectory(dirPath);
             }
@@ -482,7 +483,8 @@ public class DecodeTextConfigEx : DecodeEx
     public void Append(TextLineEx textLine, bool save)
     {
         // A repeated path replaces the earlier entry.
-        if (_textLine.ContainsKey(textLine.path))
+        bool replaced = _textLine.ContainsKey(textLine.path);
+        if (replaced)
         {
             _textLine.Remove(textLine.path);
             DebugLogException(_path + "\n\rDecodeTextConfig Append Has Same Key = " + textLine.path);
@@ -491,7 +493,13 @@ public class DecodeTextConfigEx : DecodeEx
         _textLine.Add(textLine.path, textLine);
 
         StreamWriter sw = null;
-        if (save)
+        if (save && replaced)
+        {
+            // The file already holds a line for this path, and a reload keeps the first one, so
+            // the whole file is written again.
+            Save();
+        }
+        else if (save)
         {
             try
             {

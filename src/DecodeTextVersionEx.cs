@@ -424,7 +424,7 @@ public class DecodeTextVersionEx : DecodeEx
         {
             //检查目录是否存在，不存在则创建
             string dir = System.IO.Path.GetDirectoryName(path);
-            if (!Directory.Exists(dir))
+            if (dir != string.Empty && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }

@@ -50,11 +50,12 @@ public class VersionFileTests
         Assert.False(saved.SetTextLine("/r/c.txt", new TextLineEx("/r/c.txt", 1)));
         saved.Save();
         saved.Append(new TextLineEx("/r/c.txt", 5), true);
+        saved.Append(new TextLineEx("/r/a.txt", 15), true);
 
         TextConfigContainerEx read = new TextConfigContainerEx(path);
         Assert.Equal("1.0.3", read.GetVersion().version);
         Assert.Equal(3, read.Count);
-        Assert.Equal(40, read.TotalSize);
+        Assert.Equal(45, read.TotalSize);
         Assert.Equal(25, read.GetTextLineElement("/r/b.txt").size);
         Assert.Null(read.GetTextLineElement("/r/d.txt"));
         read.DeletedFile();
