@@ -55,6 +55,11 @@ public class MylogRendFile
     {
         LogStruct log;
 
+        if (m_Stream == null)
+        {
+            return;
+        }
+
         while (!m_isDispose && ReadOne(out log))
         {
             if (m_showRepect)
@@ -142,7 +147,7 @@ public class MylogRendFile
             else if (!string.IsNullOrEmpty(strLine))
             {
                 string str = strLine;
-                oneLog.stackTrace += str;
+                oneLog.stackTrace += "\n" + str;
             }
         } while (!m_isDispose && !(m_Stream.EndOfStream || string.IsNullOrEmpty(strLine) || strLine == "\r\n" || strLine == "\n"));
 

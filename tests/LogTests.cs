@@ -110,6 +110,10 @@ public class LogTests
         MylogRendFile once = new MylogRendFile(file, false);
         once.Read();
         Assert.Equal(2, once.GetLogList().Count);
+        // Reading again, or after Release, stops quietly.
+        all.Read();
+        once.Release();
+        once.Read();
 
         // The history keeps the last 100.
         for (int i = 0; i < 120; i++)
