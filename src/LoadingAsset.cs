@@ -246,8 +246,7 @@ public class LoadingAsset : MonoBehaviour
         {
             detail.text = _text;
         }
-        // Throws if controller is unassigned, because this check has no null guard.
-        if (!controller.activeInHierarchy)
+        if (controller != null && !controller.activeInHierarchy)
         {
             Open();
         }

@@ -112,6 +112,8 @@ public class SplashController : MonoBehaviour
         if(bg != null)
         {
             //读取背景
+            // The pair shown before is released first.
+            if (t_bg != null) Resources.UnloadAsset(t_bg);
             t_bg = Resources.Load(strBg, typeof(Texture)) as Texture;
             bg.mainTexture = t_bg;            
             bg.MakePixelPerfect();
@@ -121,6 +123,7 @@ public class SplashController : MonoBehaviour
         if(logo != null)
         {
             //读取启动界面图
+            if (t_logo != null) Resources.UnloadAsset(t_logo);
             t_logo = Resources.Load(strLogo, typeof(Texture)) as Texture;
             logo.mainTexture = t_logo;    
             logo.MakePixelPerfect();
