@@ -632,7 +632,7 @@ public class AssetPackManagerEx
 
                 if (!_packTasksDownload.ContainsKey(packName))
                 {
-                    _packTasksDownload.Add(packName, oldList[packName]); ;
+                    _packTasksDownload.Add(packName, oldList[packName]);
                 }
             }
 
@@ -840,12 +840,10 @@ public class AssetPackManagerEx
                 }
             }
 
-            object result = complete;
-
             // The callback runs on the worker thread, not on Unity's main thread.
             if (m_eventUpdateThreadCompleted != null)
             {
-                m_eventUpdateThreadCompleted(result);
+                m_eventUpdateThreadCompleted(complete);
             }
 
             LogForThread.LogError("UpdateAssetsThreadProc Comleted");

@@ -351,7 +351,7 @@ public class AssetVersionEx
         Version = new StringVersionEx("0.0.0");
         GameVersion = new StringVersionEx(gameVersion);
         OldGameVersion = new StringVersionEx("0.0.0");
-        HighVersion = new StringVersionEx("0.0.0"); ;
+        HighVersion = new StringVersionEx("0.0.0");
         AssetVersion = new StringVersionEx("0.0.0"); 
         CopyCompleted = false;
         OpenApkLoad = true;
@@ -555,7 +555,6 @@ public class DecodeTextConfigEx : DecodeEx
             if (!string.IsNullOrEmpty(s))
             {
                 string value = GetValue(DecodeEx.VERSION, s);
-                GetValue(DecodeEx.GAMEVERSION, s);
 
                 _version.SetVersion(new IntVersionEx(value));
                 break;
@@ -709,8 +708,7 @@ public class TextConfigContainerEx
         try
         {
             // Stored as a copy, so later changes to the caller's line don't reach the container.
-            TextLineEx TextLineEx = line.Clone();
-            _decodeTextConfig.Append(TextLineEx, save);
+            _decodeTextConfig.Append(line.Clone(), save);
         }
         catch (Exception ex)
         {  

@@ -115,7 +115,7 @@ public class LoadingScript : MonoBehaviour
 				StateType = PlayerPrefs.GetInt ("LanguageIndex");
 		}
 
-        m_text = (StateScriptable)Resources.Load<StateScriptable>("language" + StateType.ToString());
+        m_text = Resources.Load<StateScriptable>("language" + StateType.ToString());
         if (m_text == null)
         {
             m_text = ScriptableObject.CreateInstance<StateScriptable>();
@@ -926,7 +926,7 @@ public class LoadingScript : MonoBehaviour
                 doneSize = hdu.DoneSize;
                 if (hdu.TotalSize > 0)
                 {
-                    prograss = ((float)hdu.DoneSize) / hdu.TotalSize;
+                    prograss = (float)hdu.DoneSize / hdu.TotalSize;
                 }
                 else
                 {
@@ -1357,13 +1357,13 @@ public class LoadingScript : MonoBehaviour
             doneSizeB /= 1024;
         }
         compressPercent *= 50;
-        this.ShowUIProgress((float)doneSize / (float)totalSize);
+        this.ShowUIProgress((float)doneSize / totalSize);
         this.ShowUIText(GetText(13) + doneSizeB.ToString("f2") + doneUnit + " / " + m_fTotalSize.ToString("f2") + m_uint + GetText(14) + compressPercent.ToString("f2") + " %");
     }
 
     private void ShowCopyFileUIPregress(int index, int totalSize)
     {
-        this.ShowUIProgress((float)index / (float)totalSize);
+        this.ShowUIProgress((float)index / totalSize);
         this.ShowUIText(GetText(15) + index.ToString() + " / " + totalSize.ToString() + GetText(16));
     }
 
@@ -1632,12 +1632,10 @@ public class LoadingScript : MonoBehaviour
 
     private void SetState(object parm)
     {
-        LoadingScript.eLoadingUpdateState state =
-            (LoadingScript.eLoadingUpdateState)parm;
-        SetState(state);
+        SetState((eLoadingUpdateState)parm);
     }
 
-    private void SetState(LoadingScript.eLoadingUpdateState state)
+    private void SetState(eLoadingUpdateState state)
     {
         m_state = state;
     }

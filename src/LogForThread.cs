@@ -127,7 +127,7 @@ class LogForThread : MonoBehaviour
             return;
         }
 
-        AddLogToQueue(msg.ToString(), "", LogType.Log);
+        AddLogToQueue(msg, "", LogType.Log);
     }
 
     public static void LogWarning(string msg)
@@ -139,7 +139,7 @@ class LogForThread : MonoBehaviour
             return;
         }
 
-        AddLogToQueue(msg.ToString(), "", LogType.Warning);
+        AddLogToQueue(msg, "", LogType.Warning);
     }
 
     public static void LogError(string msg)
@@ -151,7 +151,7 @@ class LogForThread : MonoBehaviour
             return;
         }
 
-        AddLogToQueue(msg.ToString(), "", LogType.Error);
+        AddLogToQueue(msg, "", LogType.Error);
     }
 
     public static void DebugLogException(Exception ex)

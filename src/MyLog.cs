@@ -97,28 +97,28 @@ public class MyLog : MonoBehaviour
         {
             case LogType.Assert:
                 {
-                    MobileTextStream.CreateFile(sDebugFilePath, "LogAssert" + daytimeStr + ".txt", LogLine.ToString(), false);
+                    MobileTextStream.CreateFile(sDebugFilePath, "LogAssert" + daytimeStr + ".txt", LogLine, false);
                 }
                 break;
             case LogType.Exception:
                 {
-                    MobileTextStream.CreateFile(sDebugFilePath, "LogException" + daytimeStr + ".txt", LogLine.ToString(), false);
+                    MobileTextStream.CreateFile(sDebugFilePath, "LogException" + daytimeStr + ".txt", LogLine, false);
                     break;
                 }
             case LogType.Error:
                 {
-                    MobileTextStream.CreateFile(sDebugFilePath, "LogError" + daytimeStr + ".txt", LogLine.ToString(), false);
+                    MobileTextStream.CreateFile(sDebugFilePath, "LogError" + daytimeStr + ".txt", LogLine, false);
                     break;
                 }
             case LogType.Warning:
                 {
-                    MobileTextStream.CreateFile(sDebugFilePath, "LogWarning" + daytimeStr + ".txt", LogLine.ToString(), false);
+                    MobileTextStream.CreateFile(sDebugFilePath, "LogWarning" + daytimeStr + ".txt", LogLine, false);
                     break;
                 }
             case LogType.Log:
                 {
 
-                    MobileTextStream.CreateFile(sDebugFilePath, "LogLog" + daytimeStr + ".txt", LogLine.ToString(), false);
+                    MobileTextStream.CreateFile(sDebugFilePath, "LogLog" + daytimeStr + ".txt", LogLine, false);
                     break;
                 }
             default:

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// </summary>
 public class MylogRendFile
 {
-    System.IO.StreamReader m_Stream;
+    StreamReader m_Stream;
 
     List<LogStruct> m_logList = new List<LogStruct>();
 
@@ -21,7 +21,7 @@ public class MylogRendFile
     /// </summary>
     public MylogRendFile(string file, bool showRepect)
     {
-        m_Stream = new System.IO.StreamReader(@file);
+        m_Stream = new StreamReader(file);
 
         m_showRepect = showRepect;
     }
@@ -146,8 +146,7 @@ public class MylogRendFile
             }
             else if (!string.IsNullOrEmpty(strLine))
             {
-                string str = strLine;
-                oneLog.stackTrace += "\n" + str;
+                oneLog.stackTrace += "\n" + strLine;
             }
         } while (!m_isDispose && !(m_Stream.EndOfStream || string.IsNullOrEmpty(strLine) || strLine == "\r\n" || strLine == "\n"));
 

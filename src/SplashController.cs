@@ -95,11 +95,11 @@ public class SplashController : MonoBehaviour
         // Any status other than 1 or 2 falls back to the first pair.
         switch (status)
         {
-            case (byte)1:
+            case 1:
                 strBg = strBg1;
                 strLogo = strLogo1;
                 break;
-            case (byte)2:
+            case 2:
                 strBg = strBg2;
                 strLogo = strLogo2;
                 break;
