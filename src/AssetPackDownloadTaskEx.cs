@@ -51,9 +51,9 @@ public class AssetPackDownloadTaskEx : IDisposable
     public eAssetTaskType TaskType { get { return m_taskType; } set { m_taskType = value; } }
     /// <summary>
     /// A forced update unpacks every entry and ignores the ignore list, except for the pack named
-    /// resources_1first.
+    /// AssetPackManagerEx.FIRST_PACK.
     /// </summary>
-    public bool Override { get { return m_taskType == eAssetTaskType.FoeceUpdate && !PackName.Equals("resources_1first"); } }
+    public bool Override { get { return m_taskType == eAssetTaskType.FoeceUpdate && !PackName.Equals(AssetPackManagerEx.FIRST_PACK); } }
     public int FileCount { get { return m_fileCount; } }
     public int CompressCount { get { return m_compressCount; } }
 
@@ -85,8 +85,7 @@ public class AssetPackDownloadTaskEx : IDisposable
         m_isProvingRemoteMD5CodeCompleted = false;
         m_decode = null;
         m_decodeSize = (int)packInfo.decodeSize;
-        // 20 is MD5_CODE_LENGTH plus DECODE_SIZE_LENGTH.
-        m_totalSize = packInfo.packSize + packInfo.decodeSize + 20;
+        m_totalSize = packInfo.packSize + packInfo.decodeSize + MD5_CODE_LENGTH + DECODE_SIZE_LENGTH;
         m_downloadedSize = 0;
         m_append = false;
 

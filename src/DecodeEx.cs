@@ -383,8 +383,7 @@ public class DecodeTextConfigEx : DecodeEx
         : base(path)
     {
         _textLine = new System.Collections.Generic.Dictionary<string, TextLineEx>();
-        // This string has no dots, so it parses to 0.0.0 until a version line is read.
-        _version = new StringVersionEx("0,0,0");
+        _version = new StringVersionEx("0.0.0");
 
         if (!File.Exists(path))
         {
@@ -408,7 +407,7 @@ public class DecodeTextConfigEx : DecodeEx
         : base(string.Empty)
     {
         _textLine = new System.Collections.Generic.Dictionary<string, TextLineEx>();
-        _version = new StringVersionEx("0,0,0");
+        _version = new StringVersionEx("0.0.0");
 
         StreamReader sreader = new StreamReader(stream, System.Text.Encoding.UTF8);
         FillingToList(sreader);
