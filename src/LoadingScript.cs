@@ -254,7 +254,7 @@ public class LoadingScript : MonoBehaviour
                 break;
             case eLoadingUpdateState.ReloadAssetFormAssetManager:
                 DebugMessageTest("ReloadAssetFormAssetManager");
-                LoadFoeceUpdateAsset();
+                LoadForceUpdateAsset();
                 SetState(eLoadingUpdateState.ShowProgress);
                 break;
             case eLoadingUpdateState.ReceiveMassage:
@@ -307,7 +307,7 @@ public class LoadingScript : MonoBehaviour
                 break;
             case eLoadingUpdateState.ShowProgress:
                 m_assetManager.WindUpAnAccount();
-                ShowForceUpdateUIPregress(m_assetManager.CompressProgress
+                ShowForceUpdateUIProgress(m_assetManager.CompressProgress
                    , m_assetManager.ProgressFoeceUpdateDoneSize
                    , m_assetManager.ProgressFoeceUpdateTotalSize);
                 break;
@@ -497,22 +497,22 @@ public class LoadingScript : MonoBehaviour
 
         if (remoteIsAhead > 0)
         {
-            var tempVsersionDecode = m_versionLocal;
+            var tempVersionDecode = m_versionLocal;
             var backupVersionDecode = m_versionLocal;
             canEdit = false;
-            canSave = tempVsersionDecode.CompareOldGameVersion(old) >= 0;
+            canSave = tempVersionDecode.CompareOldGameVersion(old) >= 0;
             if (canSave == false)
             {
                 DebugMessageTest("Compare OldGameVersion 1 too old delete file");
                 this.m_versionLocal.DeletedFile();
                 this.m_versionLocal = null;
-                tempVsersionDecode = null;
+                tempVersionDecode = null;
                 backupVersionDecode.Save(this.m_externalVersionDecodePath + "ltemptooold");
             }
             else
             {
                 DebugMessageTest("Compare OldGameVersion 1 cantain this gameversion. version.ini save to temp file");
-                tempVsersionDecode.Save(this.m_externalVersionDecodePath + "ltemp");
+                tempVersionDecode.Save(this.m_externalVersionDecodePath + "ltemp");
                 this.m_versionLocal = null;
             }
 
@@ -531,14 +531,14 @@ public class LoadingScript : MonoBehaviour
             versionIniStrem = null;
             if (canSave == false)
             {
-                tempVsersionDecode = m_versionLocal;
-                canSave = tempVsersionDecode.CompareOldGameVersion(old) >= 0;
+                tempVersionDecode = m_versionLocal;
+                canSave = tempVersionDecode.CompareOldGameVersion(old) >= 0;
                 DebugMessageTest("Replace tempVersionDecode");
             }
             localGameVersion = m_versionLocal.GetGameVersion();
 
             DebugMessageTest("Compare GameVersion Second");
-            int remoteIsAheadTemp = localGameVersion.Compare(tempVsersionDecode.GetGameVersion());
+            int remoteIsAheadTemp = localGameVersion.Compare(tempVersionDecode.GetGameVersion());
             if (remoteIsAheadTemp >= 0 && canSave)
             {
                 var opCompare = remoteGameVersion.Compare(localGameVersion);
@@ -566,13 +566,13 @@ public class LoadingScript : MonoBehaviour
                             }
                             if (m_versionLocal.GetCopyDone())
                             {
-                                CopyPackVersionTo(m_versionLocal, tempVsersionDecode);
-                                m_versionLocal = tempVsersionDecode;
+                                CopyPackVersionTo(m_versionLocal, tempVersionDecode);
+                                m_versionLocal = tempVersionDecode;
                             }
                         }
                         else if (remoteIsAheadTemp == 0)
                         {
-                            if (tempVsersionDecode.GetCopyDone() == false)
+                            if (tempVersionDecode.GetCopyDone() == false)
                             {
                                 var e = CopySource(m_versionLocal);
                                 while (m_flagState.IsClose == false && e.MoveNext())
@@ -582,13 +582,13 @@ public class LoadingScript : MonoBehaviour
                             }
                             if (m_versionLocal.GetCopyDone())
                             {
-                                tempVsersionDecode.SetCopyDone(true);
+                                tempVersionDecode.SetCopyDone(true);
                             }
-                            m_versionLocal = tempVsersionDecode;
+                            m_versionLocal = tempVersionDecode;
                         }
 
                         m_versionLocal.Save(m_externalVersionDecodePath);
-                        tempVsersionDecode = null;
+                        tempVersionDecode = null;
                         if (File.Exists(m_externalVersionDecodePath + "ltemp"))
                         {
                             File.Delete(m_externalVersionDecodePath + "ltemp");
@@ -616,12 +616,12 @@ public class LoadingScript : MonoBehaviour
                     }
                     if (m_versionLocal.GetCopyDone())
                     {
-                        CopyPackVersionTo(m_versionLocal, tempVsersionDecode);
+                        CopyPackVersionTo(m_versionLocal, tempVersionDecode);
                     }
 
-                    m_versionLocal = tempVsersionDecode;
+                    m_versionLocal = tempVersionDecode;
                     m_versionLocal.Save(m_externalVersionDecodePath);
-                    tempVsersionDecode = null;
+                    tempVersionDecode = null;
 
                     if (File.Exists(m_externalVersionDecodePath + "ltemp"))
                     {
@@ -757,7 +757,7 @@ public class LoadingScript : MonoBehaviour
         }
         enumerator.Dispose();
         int iTotalSize = allFile.Count;
-        List<CopyDate> copyingQueue = new List<CopyDate>();
+        List<CopyData> copyingQueue = new List<CopyData>();
         List<string> copyDoneList = new List<string>();
         int index = 0;
 
@@ -775,7 +775,7 @@ public class LoadingScript : MonoBehaviour
                         {
                             string oriPath = (m_innerPath + file).Replace('\\', '/');
                             string desPath = (m_externalPath + file).Replace('\\', '/');
-                            copyingQueue.Add(new CopyDate(oriPath, desPath));
+                            copyingQueue.Add(new CopyData(oriPath, desPath));
                         }
                         else
                         {
@@ -793,7 +793,7 @@ public class LoadingScript : MonoBehaviour
                         {
                             string oriPath = (m_innerPath + "/" + file).Replace('\\', '/');
                             string desPath = (m_externalPath + "/" + file).Replace('\\', '/');
-                            copyingQueue.Add(new CopyDate(oriPath, desPath));
+                            copyingQueue.Add(new CopyData(oriPath, desPath));
                         }
                         else
                         {
@@ -812,11 +812,11 @@ public class LoadingScript : MonoBehaviour
                     if (string.IsNullOrEmpty(copyingQueue[i].www.error))
                     {
                         index++;
-                        CopyDate temp = copyingQueue[i];
+                        CopyData temp = copyingQueue[i];
                         copyingQueue.Remove(temp);
                         WWWToLocal(temp.www, temp.destinationPath);
                         temp = null;
-                        ShowCopyFileUIPregress(index, iTotalSize);
+                        ShowCopyFileUIProgress(index, iTotalSize);
                         i--;
                         copyingSize--;
                     }
@@ -848,7 +848,7 @@ public class LoadingScript : MonoBehaviour
         versionDecode.Save();
     }
 
-    private class CopyDate
+    private class CopyData
     {
         public WWW www;
         public string destinationPath;
@@ -856,7 +856,7 @@ public class LoadingScript : MonoBehaviour
 
         private int failCount = 0;
 
-        public CopyDate(string url, string des)
+        public CopyData(string url, string des)
         {
             strUrl = url;
             www = new WWW(url);
@@ -889,21 +889,21 @@ public class LoadingScript : MonoBehaviour
         }
         DebugMessageTest("Start Downloading Install Pack. Path = " + path);
 
-        string m_installPackTempSavePath = m_installPackSavePath + ".temp";
-        string dir = Path.GetDirectoryName(m_installPackTempSavePath);
+        string installPackTempSavePath = m_installPackSavePath + ".temp";
+        string dir = Path.GetDirectoryName(installPackTempSavePath);
 
         if (Directory.Exists(dir) == false)
         {
             Directory.CreateDirectory(dir);
         }
-        using (HttpDownloadForUnityEx hdu = new HttpDownloadForUnityEx(path, m_installPackTempSavePath, -1, false, true, m_flagState))
+        using (HttpDownloadForUnityEx hdu = new HttpDownloadForUnityEx(path, installPackTempSavePath, -1, false, true, m_flagState))
         {
             hdu.Log = false;
             yield return hdu.Download(true);
 
             string totalUnit = "";
             float totalSize = 0f;
-            float prograss = 0;
+            float progress = 0;
             long doneSize = 0;
             while (hdu.Completed == false)
             {
@@ -926,16 +926,16 @@ public class LoadingScript : MonoBehaviour
                 doneSize = hdu.DoneSize;
                 if (hdu.TotalSize > 0)
                 {
-                    prograss = (float)hdu.DoneSize / hdu.TotalSize;
+                    progress = (float)hdu.DoneSize / hdu.TotalSize;
                 }
                 else
                 {
                     doneSize = 0;
                 }
                 
-                ShowLoadApkUIPregress(
+                ShowLoadApkUIProgress(
                     doneSize
-                    , prograss
+                    , progress
                     , totalSize
                     , totalUnit);
 
@@ -944,7 +944,7 @@ public class LoadingScript : MonoBehaviour
             hdu.Dispose();
             if (hdu.Result)
             {
-                File.Move(m_installPackTempSavePath, m_installPackSavePath);
+                File.Move(installPackTempSavePath, m_installPackSavePath);
                 SetState(eLoadingUpdateState.InstallPack);
             }
             else
@@ -995,11 +995,11 @@ public class LoadingScript : MonoBehaviour
                 }
             }
             var remoteHighGameVersion = m_versionRemote.GetHighVersion();
-            var hight = remoteHighGameVersion.Compare(localGameVersion);
+            var high = remoteHighGameVersion.Compare(localGameVersion);
             
             DebugMessageTest("m_assetManager.CheckAssets()");
             m_assetManager.ResetDecode(m_versionRemote, m_versionLocal);
-            m_canLoadAsset = hight >= 0 ? m_canLoadAsset : false;
+            m_canLoadAsset = high >= 0 ? m_canLoadAsset : false;
             m_assetManager.CanLoadAsset = m_canLoadAsset;
             m_assetManager.CheckAssets();
             if (m_assetManager.HasForceUpdate())
@@ -1034,20 +1034,20 @@ public class LoadingScript : MonoBehaviour
         }
     }
 
-    private void CopyPackVersionTo(TextVersionContainerEx form, TextVersionContainerEx to)
+    private void CopyPackVersionTo(TextVersionContainerEx from, TextVersionContainerEx to)
     {
-        to.SetGameVersion(form.GetGameVersion());
-        StringVersionEx sv = form.GetAssetVersion();
+        to.SetGameVersion(from.GetGameVersion());
+        StringVersionEx sv = from.GetAssetVersion();
         if (sv != null)
         {
             to.SetAssetVersion(sv.version);
         }
         to.SetCopyDone(true);
-        Dictionary<string, PackVersionEx> dicFormPacks = form.Versions;
-        if (dicFormPacks.Count > 0)
+        Dictionary<string, PackVersionEx> dicFromPacks = from.Versions;
+        if (dicFromPacks.Count > 0)
         {
             List<string> removal = new List<string>();
-            foreach (var pair in dicFormPacks)
+            foreach (var pair in dicFromPacks)
             {
                 if (to.HasPackVersion(pair.Key))
                 {
@@ -1061,7 +1061,7 @@ public class LoadingScript : MonoBehaviour
             var dicTo = to.Versions;
             foreach (var pair in dicTo)
             {
-                if (pair.Key.Contains(ADD_PACK_NAME) && !dicFormPacks.ContainsKey(pair.Key))
+                if (pair.Key.Contains(ADD_PACK_NAME) && !dicFromPacks.ContainsKey(pair.Key))
                 {
                     removal.Add(pair.Key);
                 }
@@ -1074,7 +1074,7 @@ public class LoadingScript : MonoBehaviour
             removal = null;
         }
 
-        dicFormPacks = null;
+        dicFromPacks = null;
     }
 
     private bool ForUpdate()
@@ -1140,21 +1140,21 @@ public class LoadingScript : MonoBehaviour
         }
     }
 
-    private void LoadFoeceUpdateAsset()
+    private void LoadForceUpdateAsset()
     {
         if (m_assetManager != null)
         {
             m_assetManager.WindUpAnAccount();
-            m_uint = "B";
+            m_unit = "B";
             m_fTotalSize = m_assetManager.ProgressFoeceUpdateTotalSize;
             if (m_fTotalSize > 1024)
             {
-                m_uint = "KB";
+                m_unit = "KB";
                 m_fTotalSize /= 1024;
             }
             if (m_fTotalSize > 1024)
             {
-                m_uint = "MB";
+                m_unit = "MB";
                 m_fTotalSize /= 1024;
             }
             m_assetManager.EnqueueFoeceUpdateAssetPackList();
@@ -1162,7 +1162,7 @@ public class LoadingScript : MonoBehaviour
         }
         else
         {
-            LogForThread.Log("LoadingScript LoadFoeceUpdateAsset is null");
+            LogForThread.Log("LoadingScript LoadForceUpdateAsset is null");
             SetState(eLoadingUpdateState.None);
         }
     }
@@ -1190,12 +1190,12 @@ public class LoadingScript : MonoBehaviour
         }
         else
         {
-            CheckNetworkCallback = ContinueLoadFormAssetManager;
+            CheckNetworkCallback = ContinueLoadFromAssetManager;
             AddUpdateAssetsCallback(new DownloadCallbackContainer(SetState, eLoadingUpdateState.CheckNetwork));
         }
     }
 
-    private void ContinueLoadFormAssetManager(object parm)
+    private void ContinueLoadFromAssetManager(object parm)
     {
         SetState(eLoadingUpdateState.ReloadAssetFormAssetManager);
     }
@@ -1341,7 +1341,7 @@ public class LoadingScript : MonoBehaviour
         }
     }
 
-    private void ShowForceUpdateUIPregress(float compressPercent, long doneSize, long totalSize)
+    private void ShowForceUpdateUIProgress(float compressPercent, long doneSize, long totalSize)
     {
 
         string doneUnit = "B";
@@ -1358,16 +1358,16 @@ public class LoadingScript : MonoBehaviour
         }
         compressPercent *= 50;
         this.ShowUIProgress((float)doneSize / totalSize);
-        this.ShowUIText(GetText(13) + doneSizeB.ToString("f2") + doneUnit + " / " + m_fTotalSize.ToString("f2") + m_uint + GetText(14) + compressPercent.ToString("f2") + " %");
+        this.ShowUIText(GetText(13) + doneSizeB.ToString("f2") + doneUnit + " / " + m_fTotalSize.ToString("f2") + m_unit + GetText(14) + compressPercent.ToString("f2") + " %");
     }
 
-    private void ShowCopyFileUIPregress(int index, int totalSize)
+    private void ShowCopyFileUIProgress(int index, int totalSize)
     {
         this.ShowUIProgress((float)index / totalSize);
         this.ShowUIText(GetText(15) + index.ToString() + " / " + totalSize.ToString() + GetText(16));
     }
 
-    private void ShowLoadApkUIPregress(long doneSize, float prograss, float totalSize, string totalUnit)
+    private void ShowLoadApkUIProgress(long doneSize, float progress, float totalSize, string totalUnit)
     {
         string doneUnit = "B";
         float doneSizeB = doneSize;
@@ -1382,7 +1382,7 @@ public class LoadingScript : MonoBehaviour
             doneSizeB /= 1024;
         }
 
-        this.ShowUIProgress(prograss);
+        this.ShowUIProgress(progress);
         this.ShowUIText(GetText(17) + doneSizeB.ToString("f2") + doneUnit + " / " + totalSize.ToString("f2") + totalUnit + GetText(18));
     }
 
@@ -1729,7 +1729,7 @@ public class LoadingScript : MonoBehaviour
     private string m_installPackName;
 
     private float m_fTotalSize;
-    private string m_uint;
+    private string m_unit;
 
     private StateScriptable m_text;
 }
