@@ -249,13 +249,13 @@ public class AssetPackDownloadTaskEx : IDisposable
             List<AssetInfoEx> infos = new List<AssetInfoEx>();
 
             bool isIgnoreListHandler = ignoreList != null;
-            bool isIngore = false;
+            bool isIgnore = false;
             foreach (KeyValuePair<string, TextLineEx> keyValue in allContents)
             {
                 // With no ignore list, or on a forced update, no entry is ignored.
                 if (isIgnoreListHandler && !Override)
                 {
-                    isIngore = ignoreList.Contains(keyValue.Key);
+                    isIgnore = ignoreList.Contains(keyValue.Key);
                 }
 
                 string entryPath = m_pack.saveDirect + keyValue.Key.Replace('\\','/');
@@ -268,10 +268,10 @@ public class AssetPackDownloadTaskEx : IDisposable
 
                 // Ignored entries still go to the unpacker with their flag set, so FileCount
                 // counts them.
-                AssetInfoEx info = new AssetInfoEx("", entryPath, keyValue.Value.size, true, isIngore);
+                AssetInfoEx info = new AssetInfoEx("", entryPath, keyValue.Value.size, true, isIgnore);
                 infos.Add(info);
 
-                if (!isIngore)
+                if (!isIgnore)
                 {
                     m_writeFileList.Add(keyValue.Key);
                 }
@@ -315,9 +315,9 @@ public class AssetPackDownloadTaskEx : IDisposable
                 fs = null;
             }
         }
-        catch (Exception expection)
+        catch (Exception exception)
         {
-            LogForThread.DebugLogException(m_pack.localPath + "    \r\nMessage : " + expection.Message, expection.StackTrace);
+            LogForThread.DebugLogException(m_pack.localPath + "    \r\nMessage : " + exception.Message, exception.StackTrace);
         }
         finally
         {

@@ -489,7 +489,7 @@ public class AssetPackManagerEx
         try
         {
             int count = tempList.Count;
-            AssetPackDownloadTaskEx _task = null;
+            AssetPackDownloadTaskEx task = null;
             // Each pass removes exactly one task, so count passes empty tempList. From an
             // arbitrary pending task, the do/while climbs the previous-pack chain to the earliest
             // ancestor that is still pending and queues that one first. This way a base pack is
@@ -499,18 +499,18 @@ public class AssetPackManagerEx
                 //找出基包
                 foreach (KeyValuePair<string, AssetPackDownloadTaskEx> kvp in tempList)
                 {
-                    _task = kvp.Value;
+                    task = kvp.Value;
                     break;
                 }
 
-                if (_task != null)
+                if (task != null)
                 {
                     //找当前包的基包
                     bool hasPrevious;
                     string previousName;
                     do
                     {
-                        previousName = _xmlServerVersion.GetPackPreviousPack(_task.PackName);
+                        previousName = _xmlServerVersion.GetPackPreviousPack(task.PackName);
                         // A missing previous pack, or a previous pack that is already completed
                         // and so not in tempList, ends the climb at the current task.
                         if (string.IsNullOrEmpty(previousName))
@@ -520,12 +520,12 @@ public class AssetPackManagerEx
                         else
                         {
                             hasPrevious = tempList.ContainsKey(previousName);
-                            if (hasPrevious) _task = tempList[previousName];
+                            if (hasPrevious) task = tempList[previousName];
                         }
                     } while (hasPrevious);
 
-                    _packTasksDownload.Add(_task.PackName, _task);
-                    tempList.Remove(_task.PackName);
+                    _packTasksDownload.Add(task.PackName, task);
+                    tempList.Remove(task.PackName);
                 }
             }
         }

@@ -41,7 +41,7 @@ public class LoadMsg : MonoBehaviour
     public void Init()
     {
         UIEventListener.Get(okButton.gameObject).onClick = this.OnClickButtonOk;
-        UIEventListener.Get(cancelButton.gameObject).onClick = this.OnClickButtonCacel;
+        UIEventListener.Get(cancelButton.gameObject).onClick = this.OnClickButtonCancel;
     }
 
     void Update()
@@ -122,7 +122,7 @@ public class LoadMsg : MonoBehaviour
         Close();
     }
 
-    void OnClickButtonCacel(GameObject source)
+    void OnClickButtonCancel(GameObject source)
     {
         if (cancelButtonCallback != null)
             cancelButtonCallback(leftParm);

@@ -122,7 +122,7 @@ public class LoadingAsset : MonoBehaviour
             logo.mainTexture =t_logo;
         }
 
-        AdjuestBgSize();
+        AdjustBgSize();
 
         bg1.transform.localPosition = Vector3.zero;
         // bg2 waits one background width to the right of bg1, so sliding moves the next story into
@@ -227,7 +227,7 @@ public class LoadingAsset : MonoBehaviour
         if (reset)
         {
             InitBGTexture(texture, bDirection);
-            AdjuestBgSize();
+            AdjustBgSize();
         }
         //重置故事计时
         pauseStorySwitch = false;
@@ -340,7 +340,7 @@ public class LoadingAsset : MonoBehaviour
 		return _size;
 	}
 
-    void AdjuestBgSize()
+    void AdjustBgSize()
     {
         
         float _scale = 0;
@@ -348,14 +348,14 @@ public class LoadingAsset : MonoBehaviour
 		// gives a scale of 2 and a size of 2048x1536.
 		_scale = GetScreenSize().x / 1024f;
         
-		int Width = Mathf.RoundToInt(1024 * _scale);
-		int Hight = Mathf.RoundToInt(768 * _scale);
+		int width = Mathf.RoundToInt(1024 * _scale);
+		int height = Mathf.RoundToInt(768 * _scale);
 		Debug.Log("_scale==============" + _scale);
         if (bg1 != null)
         {
             bg1.MakePixelPerfect();
-            bg1.width = Width;
-            bg1.height = Hight;
+            bg1.width = width;
+            bg1.height = height;
 
 
             BoxCollider c = bg1.GetComponent<BoxCollider>();
@@ -364,19 +364,19 @@ public class LoadingAsset : MonoBehaviour
                 // The collider matches the new size so drags and clicks cover the whole
                 // background.
                 c.center = new Vector3(0, 0, 0);
-                c.size = new Vector3(Width, Hight, 0);
+                c.size = new Vector3(width, height, 0);
             }
         }
         if (bg2 != null)
         {
             bg2.MakePixelPerfect();
-            bg2.width = Width;
-            bg2.height = Hight;
+            bg2.width = width;
+            bg2.height = height;
             BoxCollider c = bg2.GetComponent<BoxCollider>();
             if (c != null)
             {
                 c.center = new Vector3(0, 0, 0);
-                c.size = new Vector3(Width, Hight, 0);
+                c.size = new Vector3(width, height, 0);
             }
         }
     }

@@ -12,18 +12,18 @@ public class MylogRendFile
 
     List<LogStruct> m_logList = new List<LogStruct>();
 
-    bool m_showRepect;
+    bool m_showRepeat;
 
     bool m_isDispose;
 
     /// <summary>
-    /// With showRepect false, entries equal to one already read are skipped.
+    /// With showRepeat false, entries equal to one already read are skipped.
     /// </summary>
-    public MylogRendFile(string file, bool showRepect)
+    public MylogRendFile(string file, bool showRepeat)
     {
         m_Stream = new StreamReader(file);
 
-        m_showRepect = showRepect;
+        m_showRepeat = showRepeat;
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public class MylogRendFile
 
         while (!m_isDispose && ReadOne(out log))
         {
-            if (m_showRepect)
+            if (m_showRepeat)
             {
                 m_logList.Add(log);
             }

@@ -117,7 +117,7 @@ public class SplashController : MonoBehaviour
             t_bg = Resources.Load(strBg, typeof(Texture)) as Texture;
             bg.mainTexture = t_bg;            
             bg.MakePixelPerfect();
-            AdjuestBgSize();
+            AdjustBgSize();
         }
 
         if(logo != null)
@@ -167,7 +167,7 @@ public class SplashController : MonoBehaviour
     }
 	
     //调节背景的尺寸
-    void AdjuestBgSize()
+    void AdjustBgSize()
     {
         float scale = 0;
         if (bg != null)
