@@ -373,16 +373,16 @@ public class DecodeTextConfigEx : DecodeEx
     static string markE = ">";
     static string eMarkF = "</";
 
-    private System.Collections.Generic.Dictionary<string, TextLineEx> _textLine;
+    private Dictionary<string, TextLineEx> _textLine;
     private StringVersionEx _version;
 
-    public System.Collections.Generic.Dictionary<string, TextLineEx> TextLineEx { get { return _textLine; } }
+    public Dictionary<string, TextLineEx> TextLineEx { get { return _textLine; } }
     public StringVersionEx Version { get { return _version; } }
 
     public DecodeTextConfigEx(string path)
         : base(path)
     {
-        _textLine = new System.Collections.Generic.Dictionary<string, TextLineEx>();
+        _textLine = new Dictionary<string, TextLineEx>();
         _version = new StringVersionEx("0.0.0");
 
         if (!File.Exists(path))
@@ -406,7 +406,7 @@ public class DecodeTextConfigEx : DecodeEx
     public DecodeTextConfigEx(Stream stream)
         : base(string.Empty)
     {
-        _textLine = new System.Collections.Generic.Dictionary<string, TextLineEx>();
+        _textLine = new Dictionary<string, TextLineEx>();
         _version = new StringVersionEx("0.0.0");
 
         StreamReader sreader = new StreamReader(stream, System.Text.Encoding.UTF8);
@@ -671,7 +671,7 @@ public class TextConfigContainerEx
     /// <summary>
     /// The live dictionary, not a copy; changes made through it affect what Save writes.
     /// </summary>
-    public System.Collections.Generic.Dictionary<string, TextLineEx> FileList { get { return _decodeTextConfig.TextLineEx; } }
+    public Dictionary<string, TextLineEx> FileList { get { return _decodeTextConfig.TextLineEx; } }
     public int Count 
     {
         get

@@ -423,7 +423,7 @@ public class DecodeTextVersionEx : DecodeEx
         try
         {
             //检查目录是否存在，不存在则创建
-            string dir = System.IO.Path.GetDirectoryName(path);
+            string dir = Path.GetDirectoryName(path);
             if (dir != string.Empty && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);

@@ -184,7 +184,7 @@ public class LoadingScript : MonoBehaviour
     {
         Screen.sleepTimeout = SleepTimeout.NeverSleep;
         m_scriptCount = m_scriptsPath.Length;
-        m_scripts = new Dictionary<string, System.Reflection.Assembly>(m_scriptCount);
+        m_scripts = new Dictionary<string, Assembly>(m_scriptCount);
         m_scriptsLoadList = new List<ScriptInfo>(m_scriptCount);
 
         m_uiAndroidManager = UpdateApk.Instance;
@@ -545,7 +545,7 @@ public class LoadingScript : MonoBehaviour
                 if (opCompare > 0)
                 {
                     canEdit = false;
-                    if (this.m_versionRemote.GetOpenApk() && System.IO.File.Exists(this.m_installPackSavePath))
+                    if (this.m_versionRemote.GetOpenApk() && File.Exists(this.m_installPackSavePath))
                     {
                         this.SetState(eLoadingUpdateState.InstallPack);
                         m_inCoroutineFunction = false;
@@ -1500,7 +1500,7 @@ public class LoadingScript : MonoBehaviour
 
                 if (info.script == null)
                 {
-                    info.script = System.Reflection.Assembly.Load(bytes);
+                    info.script = Assembly.Load(bytes);
                 }
                 return eLoadCompletedType.Success;
             }
@@ -1701,7 +1701,7 @@ public class LoadingScript : MonoBehaviour
 
 
 
-    private Dictionary<string, System.Reflection.Assembly> m_scripts;
+    private Dictionary<string, Assembly> m_scripts;
     private List<ScriptInfo> m_scriptsLoadList;
     private int m_scriptCount = 0;
 
